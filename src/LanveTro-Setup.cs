@@ -1,0 +1,485 @@
+using System;
+using System.Collections.Generic;
+using System.Security.Cryptography;
+using System.IO.Compression;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Runtime.InteropServices;
+using System.Collections;
+using System.Security;
+using System.Security.Principal;
+using System.Text;
+using System.Text.RegularExpressions;
+using System.Windows.Forms;
+
+namespace DorveNia
+{
+    static class Program
+    {
+        public const string ClientLink = "Download \"FULL CLIENT\" (LanveTro-Installer.exe) from https://lanvetro.example - it downloads the game and sets everything up.";
+        public const string SignupUrl = "https://signup.lanvetro.example";
+
+        [STAThread]
+        static int Main(string[] args)
+        {
+            Application.EnableVisualStyles();
+            Application.SetCompatibleTextRenderingDefault(false);
+            Options o;
+            Paths paths;
+            try
+            {
+                o = Parse(args);
+                paths = MakePaths(o);
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show(ex.Message, "MxO Revived setup", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                return 2;
+            }
+            // The administrator check happens only after the options are parsed, so test mode can
+            // run without elevation.
+            if (!paths.Test && !Common.IsAdmin())
+            {
+                MessageBox.Show("This setup needs administrator rights.\r\n\r\n" +
+                    "Close this box, double-click LanveTro-Setup.exe again and click Yes when Windows asks.",
+                    "MxO Revived setup", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                return 1;
+            }
+            var f = new MainForm(o, paths);
+            Application.Run(f);
+            return f.ExitCode;
+        }
+
+        static Options Parse(string[] a)
+        {
+            var o = new Options();
+            for (int i = 0; i < a.Length; i++)
+            {
+                // A leading slash becomes a double dash, so "/undo" and "--undo" mean the same.
+                // Every slash is replaced, though, so a value typed in this spot is changed too.
+                string v = a[i].ToLowerInvariant().Replace("/", "--");
+                // The closure advances the loop index itself, so a value is consumed and never
+                // read again as an option.
+                Func<string> next = () => { if (i + 1 >= a.Length) throw new ArgumentException("Missing value after " + a[i]); return a[++i]; };
+                switch (v)
+                {
+                    case "--undo": case "-undo": o.Undo = true; break;
+                    case "--auto": o.Auto = true; break;
+                    case "--test-hosts": o.TestHosts = next(); break;
+                    case "--test-localappdata": o.TestLad = next(); break;
+                    case "--test-desktop": o.TestDesktop = next(); break;
+                    case "--test-startmenu": o.TestStartMenu = next(); break;
+                    case "--test-roots": o.TestRoots = next(); break;
+                    case "--test-pick": o.TestPick = next(); break;
+                    // A value that is not a number throws here, and Main shows the message and
+                    // returns 2.
+                    case "--test-choose": o.TestChoose = int.Parse(next()); break;
+                    case "--test-log": o.TestLog = next(); break;
+                    case "--test-copy-to": o.TestCopyTo = next(); break;
+                    case "--test-use-folder": o.TestUseFolder = true; break;
+                    case "--test-idle": o.TestIdle = true; break;
+                    case "--test-find": o.TestFind = true; break;
+                    case "--test-snapshot": o.TestSnap = next(); break;
+                    case "--test-server-url": o.TestServerUrl = next(); break;
+                    case "--test-server-pubkey": o.TestServerPubKey = next(); break;
+                    case "--test-server-allow-lan": o.TestServerAllowLan = true; break;
+                    case "--test-home-lan": o.TestHomeLan = next().ToLowerInvariant(); if (o.TestHomeLan != "yes" && o.TestHomeLan != "no") throw new ArgumentException("--test-home-lan needs yes or no"); break;
+                    default: throw new ArgumentException("Unknown option: " + a[i]);
+                }
+            }
+            return o;
+        }
+
+        static Paths MakePaths(Options o)
+        {
+            // Auto and every debugging switch force test mode, so they can never touch the real
+            // hosts file or profile folders.
+            if (o.AnyTest || o.TestIdle || o.TestFind || o.TestPick != null || o.TestChoose >= 0 || o.TestLog != null || o.TestSnap != null || o.Auto)
+            {
+                // All four are required together because a partly faked set would mix sandbox
+                // paths with real ones.
+                if (o.TestHosts == null || o.TestLad == null || o.TestDesktop == null || o.TestRoots == null)
+                    throw new ArgumentException("Test mode needs all of --test-hosts, --test-localappdata, --test-desktop and --test-roots.");
+                var p = new Paths
+                {
+                    Test = true,
+                    HostsFile = Path.GetFullPath(o.TestHosts),
+                    LocalAppData = Path.GetFullPath(o.TestLad),
+                    Desktop = Path.GetFullPath(o.TestDesktop),
+                    StartMenu = Path.GetFullPath(o.TestStartMenu ?? Path.Combine(o.TestLad, "StartMenu-Programs")),
+                    SearchRoots = o.TestRoots.Split(';').Where(s => s.Trim() != "").Select(s => Path.GetFullPath(s.Trim())).ToList()
+                };
+                var paths = new List<string> { p.HostsFile, p.LocalAppData, p.Desktop, p.StartMenu };
+                paths.AddRange(p.SearchRoots);
+                if (o.TestPick != null && o.TestPick != "cancel") paths.Add(Path.GetFullPath(o.TestPick));
+                if (o.TestCopyTo != null) paths.Add(Path.GetFullPath(o.TestCopyTo));
+                // Each test path, including the pick and copy targets, is checked before use, and
+                // any one real system location aborts start-up.
+                foreach (var x in paths) Common.RefuseRealPath(x);
+                Common.ServerOptions(p, o.TestServerUrl, o.TestServerAllowLan, o.TestServerPubKey);
+                // Anything other than "yes", including no option given, gives false.
+                p.TestHomeLan = o.TestHomeLan == "yes";
+                return p;
+            }
+            var r = new Paths { HostsFile = Common.RealHosts, LocalAppData = Common.RealLad, Desktop = Common.RealDesktop, StartMenu = Common.RealStartMenu, Spots = Common.RealSearchSpots() };
+            Common.ServerOptions(r, null, false, null);
+            return r;
+        }
+    }
+
+    sealed class SearchSpot
+    {
+        public string Dir;     // folder to look in
+        public bool CheckSelf; // also treat the folder itself as a candidate place
+        public Func<string, bool> ChildOk; // which folder names inside may hold the game
+    }
+
+    static class Common
+    {
+        public const string SignupUrl = "https://signup.lanvetro.example";
+        public const string WebsiteUrl = "https://lanvetro.example";
+        public const string AntivirusGameNote =
+            "If Windows Security, AVG or another antivirus says \"mxorev.exe\" or \"matrix.exe\" is a threat or blocks it: that is the game itself.\r\n" +
+            "It starts from a temporary copy (Temp\\LanveTro.0\\mxorev.exe in the game folder; older versions: %TEMP%\\MatrixOnline.0\\matrix.exe). Choose Allow / Restore,\r\n" +
+            "or add an exception for the game folder, then start the game again.";
+        [DllImport("shell32.dll")]
+        static extern int SHGetKnownFolderPath([MarshalAs(UnmanagedType.LPStruct)] Guid rfid, uint flags, IntPtr token, out IntPtr path);
+
+        public static string RealHosts { get { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.System), @"drivers\etc\hosts"); } }
+        public static string RealLad { get { return Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData); } }
+        public static string RealDesktop { get { return Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory); } }
+        public static string RealStartMenu { get { return Environment.GetFolderPath(Environment.SpecialFolder.Programs); } }
+
+        static bool Under(string x, string root)
+        {
+            // A backslash is added to both sides before comparing, so "C:\Games2" does not count
+            // as inside "C:\Games". An empty root never matches.
+            return !String.IsNullOrEmpty(root) && (x.TrimEnd('\\') + @"\").StartsWith(root.TrimEnd('\\') + @"\", StringComparison.OrdinalIgnoreCase);
+        }
+        static bool Same(string a, string b) { return String.Equals(a.TrimEnd('\\'), (b ?? "").TrimEnd('\\'), StringComparison.OrdinalIgnoreCase); }
+
+        public static void RefuseRealPath(string x)
+        {
+            x = Path.GetFullPath(x);
+            // The profile folders are refused only when equal to the test path, but the Windows
+            // directory, the Start Menu and the game's data and state folders are refused for
+            // anything under them.
+            if (Under(x, Environment.GetFolderPath(Environment.SpecialFolder.Windows))
+                || Same(x, RealHosts) || Same(x, RealLad)
+                || Under(x, Path.Combine(RealLad, "The Matrix Online"))
+                || Under(x, Path.Combine(RealLad, "MxO Revived Setup"))
+                || Same(x, RealDesktop) || Under(x, RealStartMenu)
+                || Under(x, Environment.GetFolderPath(Environment.SpecialFolder.CommonPrograms))
+                || Same(x, Environment.GetFolderPath(Environment.SpecialFolder.CommonDesktopDirectory))
+                || x.StartsWith("G:", StringComparison.OrdinalIgnoreCase))
+                throw new ArgumentException("Refusing test path (real system location): " + x);
+        }
+
+        public static void ServerOptions(Paths p, string testUrls, bool allowLan, string testPubKeyFile)
+        {
+            // A real run always uses the default servers and ignores every test server option.
+            if (!p.Test) { p.ServerUrls = ServerAddress.DefaultUrls.ToList(); return; }
+            // The word "live" sends a test run to the default servers. Otherwise the list is split
+            // on ';' and empty items are dropped, and with no option the list stays null.
+            if (testUrls != null)
+                p.ServerUrls = testUrls.Trim().Equals("live", StringComparison.OrdinalIgnoreCase) ? ServerAddress.DefaultUrls.ToList() : testUrls.Split(';').Select(s => s.Trim()).Where(s => s != "").ToList();
+            p.ServerAllowLan = allowLan;
+            if (testPubKeyFile != null) p.ServerPubKeyXml = File.ReadAllText(testPubKeyFile);
+        }
+
+        public static bool GameName(string n)
+        {
+            n = (n ?? "").ToLowerInvariant();
+            return n.Contains("matrix") || n.Contains("mxo");
+        }
+        public static bool PublisherName(string n)
+        {
+            if (GameName(n)) return true;
+            n = (n ?? "").ToLowerInvariant();
+            // Any game-like name also counts as a publisher name.
+            return n.Contains("sony online") || n.Contains("warner") || n.Contains("monolith");
+        }
+
+        public static List<SearchSpot> RealSearchSpots()
+        {
+            string drive = Path.GetPathRoot(Environment.SystemDirectory);
+            return Spots(AppDomain.CurrentDomain.BaseDirectory,
+                new[] { Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory),
+                        Environment.GetFolderPath(Environment.SpecialFolder.CommonDesktopDirectory), Downloads() },
+                drive,
+                new[] { Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86), Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles) },
+                new[] { Environment.GetFolderPath(Environment.SpecialFolder.Personal) });
+        }
+        public static List<SearchSpot> TestSearchSpots(IEnumerable<string> fakeDrives)
+        {
+            var list = new List<SearchSpot>();
+            foreach (string root in fakeDrives ?? Enumerable.Empty<string>())
+            {
+                if (String.IsNullOrEmpty(root)) continue;
+                list.AddRange(Spots(null, new[] { Path.Combine(root, "Desktop"), Path.Combine(root, "Public Desktop"), Path.Combine(root, "Downloads") },
+                    root, new[] { Path.Combine(root, "Program Files (x86)"), Path.Combine(root, "Program Files") }, new[] { Path.Combine(root, "Documents") }));
+            }
+            return list;
+        }
+        static List<SearchSpot> Spots(string exeDir, string[] personalFirst, string sys, string[] programFiles, string[] personalLast)
+        {
+            var list = new List<SearchSpot>();
+            // The folder the setup runs from comes first, so a copy placed beside the game is
+            // found before wider searches.
+            if (!String.IsNullOrEmpty(exeDir)) list.Add(new SearchSpot { Dir = exeDir, CheckSelf = true });
+            // Desktop / Downloads: a folder named like the game
+            foreach (string d in personalFirst)
+                if (!String.IsNullOrEmpty(d)) list.Add(new SearchSpot { Dir = d, ChildOk = GameName });
+            if (!String.IsNullOrEmpty(sys))
+            {
+                // a "Games" folder at the top of the drive
+                list.Add(new SearchSpot { Dir = Path.Combine(sys, "Games"), CheckSelf = true, ChildOk = _ => true });
+                // a top-level folder named like the game (e.g. "MxO Revived")
+                foreach (string d in Subfolders(sys, GameName)) list.Add(new SearchSpot { Dir = d, CheckSelf = true, ChildOk = _ => true });
+            }
+            // folders named like the game or its publisher directly in Program Files / Program Files (x86)
+            foreach (string pf in programFiles)
+                foreach (string d in Subfolders(pf, PublisherName)) list.Add(new SearchSpot { Dir = d, CheckSelf = true, ChildOk = _ => true });
+            foreach (string d in personalLast)
+                if (!String.IsNullOrEmpty(d)) list.Add(new SearchSpot { Dir = d, ChildOk = GameName });
+            var seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+            // The first spot for each folder and flag combination wins. The same folder with
+            // different flags stays as a separate spot, so the order of the list above sets
+            // priority.
+            return list.Where(s => seen.Add(s.Dir.TrimEnd('\\') + "|" + s.CheckSelf + "|" + (s.ChildOk != null))).ToList();
+        }
+        static List<string> Subfolders(string dir, Func<string, bool> ok)
+        {
+            var list = new List<string>();
+            try
+            {
+                if (String.IsNullOrEmpty(dir) || !Directory.Exists(dir)) return list;
+                foreach (string d in Directory.GetDirectories(dir))
+                    try { var di = new DirectoryInfo(d); if ((di.Attributes & FileAttributes.ReparsePoint) != 0) continue; if (ok(di.Name)) list.Add(d); } catch { }
+            }
+            catch { }
+            return list;
+        }
+        public static string Downloads()
+        {
+            try
+            {
+                IntPtr p;
+                // A zero result is success, and only then does the buffer from the shell need
+                // FreeCoTaskMem. Any failure falls back to the profile's Downloads folder.
+                if (SHGetKnownFolderPath(new Guid("374DE290-123F-4565-9164-39C4925E467B"), 0, IntPtr.Zero, out p) == 0)
+                { string r = Marshal.PtrToStringUni(p); Marshal.FreeCoTaskMem(p); return r; }
+            }
+            catch { }
+            return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Downloads");
+        }
+        public static bool IsAdmin()
+        {
+            try
+            {
+                // In a filtered, non-elevated token the administrator group does not count, so
+                // this is true only when the process runs elevated.
+                return new WindowsPrincipal(WindowsIdentity.GetCurrent()).IsInRole(WindowsBuiltInRole.Administrator);
+            }
+            catch { return false; }
+        }
+    }
+
+    class PlainError : Exception { public bool Retry; public PlainError(string plain, bool retry = true) : base(plain) { Retry = retry; } }
+
+    class Paths
+    {
+        public bool Test;
+        public string HostsFile;
+        public string LocalAppData;
+        public string Desktop;
+        public string StartMenu;
+        public List<string> SearchRoots = new List<string>();
+        public List<SearchSpot> Spots;
+        public List<string> ServerUrls;
+        public bool ServerAllowLan;
+        public string ServerPubKeyXml;
+        public bool TestHomeLan;
+        public string MxoDataDir { get { return Path.Combine(LocalAppData, "The Matrix Online"); } }
+        public string StateDir { get { return Path.Combine(LocalAppData, "MxO Revived Setup"); } }
+        public string StateFile { get { return Path.Combine(StateDir, "undo-info.txt"); } }
+        public string LogFile { get { return Path.Combine(StateDir, "setup-log.txt"); } }
+        public string ShortcutFile { get { return Path.Combine(Desktop, "MxO Revived.lnk"); } }
+        public string StartMenuFolder { get { return StartMenu == null ? null : Path.Combine(StartMenu, "MxO Revived"); } }
+    }
+
+    static class FileLog
+    {
+        static readonly object L = new object();
+        public static string File1 = null;
+        public static string File2 = null;
+        public static void Write(string line)
+        {
+            // Each line is built before the lock is taken, and both logs get the same text.
+            string text = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + "  " + line + "\r\n";
+            lock (L)
+            {
+                foreach (var f in new[] { File1, File2 })
+                {
+                    if (f == null) continue;
+                    // A log that can't be written is skipped without error, so logging never stops
+                    // the setup.
+                    try { Directory.CreateDirectory(Path.GetDirectoryName(f)); File.AppendAllText(f, text, Encoding.UTF8); }
+                    catch { }
+                }
+            }
+        }
+    }
+
+    // remembers what THIS setup changed, so --undo knows
+    class UndoInfo
+    {
+        /// <summary>
+        /// Keys ignore case, and the same holds for keys read back by Load.
+        /// </summary>
+        public Dictionary<string, string> V = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+        public string Get(string k) { string v; return V.TryGetValue(k, out v) ? v : null; }
+        public bool Has(string k) { return V.ContainsKey(k); }
+        /// <summary>
+        /// Null is stored as an empty string, so Has stays true while the value reads as "".
+        /// </summary>
+        public void Set(string k, string v) { V[k] = v ?? ""; }
+        public void Remove(string k) { V.Remove(k); }
+        public static UndoInfo Load(string file)
+        {
+            var u = new UndoInfo();
+            if (!File.Exists(file)) return u;
+            foreach (string line in File.ReadAllLines(file, Encoding.UTF8))
+            {
+                int i = line.IndexOf('=');
+                // A line with no '=', or one that starts with '=', is skipped, as are # comments.
+                // Only the first '=' splits, so values may contain '='.
+                if (i <= 0 || line.StartsWith("#")) continue;
+                // A repeated key keeps the last value in the file.
+                u.V[line.Substring(0, i)] = line.Substring(i + 1);
+            }
+            return u;
+        }
+        public void Save(string file)
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(file));
+            var sb = new StringBuilder("# MxO Revived setup - what was changed (used by LanveTro-Setup.exe --undo)\r\n");
+            foreach (var kv in V) sb.Append(kv.Key).Append('=').Append(kv.Value).Append("\r\n");
+            // The file is rewritten whole each time, with the header first and then the entries.
+            File.WriteAllText(file, sb.ToString(), Encoding.UTF8);
+        }
+    }
+
+    // edits to the Windows hosts file: our own clearly-marked block and the old
+    // thematrixonline.net lines it replaced are removed, nothing else is touched
+    static class Hosts
+    {
+        public const string BeginStart = "# BEGIN MXO-REVIVED";
+        public const string End = "# END MXO-REVIVED";
+        public static readonly string[] OldNames = new[] {
+            "patch.lith.thematrixonline.net","auth.lith.thematrixonline.net","reality.lith.thematrixonline.net",
+            "recursion.lith.thematrixonline.net","lpad1.lith.thematrixonline.net","lpad2.lith.thematrixonline.net",
+            "lpad3.lith.thematrixonline.net","lpad4.lith.thematrixonline.net","patchnotes.lith.thematrixonline.net",
+            "wdc.thematrixonline.com","thematrixonline.com","forum.lith.thematrixonline.net","account.lith.thematrixonline.net",
+            "support.lith.thematrixonline.net","expired.lith.thematrixonline.net","faq.lith.thematrixonline.net",
+            "vector.lith.thematrixonline.net" };
+
+        public class FileText
+        {
+            public Encoding Enc;
+            public string Raw;            // exact text on disk
+            public string Nl;             // line ending style (CRLF or LF)
+            public List<string> Lines;    // lines without the endings
+            public bool EndsWithNl;
+        }
+
+        public static FileText Read(string path)
+        {
+            byte[] b = File.ReadAllBytes(path);
+            // Only a UTF-8 byte order mark switches to UTF-8 with a mark. Any other file is read
+            // with the system ANSI code page, and Enc records which one so a rewrite can match it.
+            Encoding enc = (b.Length >= 3 && b[0] == 0xEF && b[1] == 0xBB && b[2] == 0xBF)
+                ? (Encoding)new UTF8Encoding(true) : Encoding.Default;
+            string raw = File.ReadAllText(path, enc);
+            var ft = new FileText { Enc = enc, Raw = raw, EndsWithNl = raw.EndsWith("\n") };
+            // CRLF wins if it appears anywhere, a file with only LF keeps LF, and a file with no
+            // line break at all defaults to CRLF.
+            ft.Nl = raw.Contains("\r\n") ? "\r\n" : (raw.Contains("\n") ? "\n" : "\r\n");
+            var lines = Regex.Split(raw, "\r?\n").ToList();
+            // Splitting text that ends in a newline yields one empty last item, which would
+            // otherwise turn into an extra blank line on rewrite.
+            if (ft.EndsWithNl) lines.RemoveAt(lines.Count - 1);
+            ft.Lines = lines;
+            return ft;
+        }
+        /// <summary>
+        /// The begin marker is matched by prefix, so text after it on the same line is allowed.
+        /// </summary>
+        public static bool HasBlock(FileText f) { return f.Lines.Any(l => l.Trim().StartsWith(BeginStart)); }
+
+        /// <summary>
+        /// Group 1 is the address (hex digits, dots and colons, so IPv4 and IPv6), group 2 the
+        /// names, and group 3 an optional trailing # comment, which is ignored.
+        /// </summary>
+        static readonly Regex LineRx = new Regex(@"^\s*([0-9A-Fa-f:.]+)\s+([^#]*?)\s*(#.*)?$");
+        static bool OnlyOldNames(string line)
+        {
+            var m = LineRx.Match(line);
+            if (!m.Success) return false;
+            var names = m.Groups[2].Value.Split(new[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries);
+            // A line with no names never counts, and one new name among old ones is enough to keep
+            // the line.
+            return names.Length > 0 && names.All(n => OldNames.Contains(n.ToLowerInvariant()));
+        }
+
+        // removes our block (and the old-name lines we replaced); returns the new full text
+        public static string RemoveBlock(FileText f, out int removed)
+        {
+            var lines = f.Lines;
+            var drop = new bool[lines.Count];
+            removed = 0;
+            for (int i = 0; i < lines.Count; i++)
+            {
+                if (drop[i]) continue;
+                if (!lines[i].Trim().StartsWith(BeginStart)) continue;
+                int end = -1;
+                for (int j = i + 1; j < lines.Count; j++)
+                {
+                    string t = lines[j].Trim();
+                    if (t == End) { end = j; break; }
+                    // A second begin marker before any end means the first block has no end;
+                    // stopping here keeps the removal from running on into the next block's lines.
+                    if (t.StartsWith(BeginStart)) break; // unterminated block: never swallow the next one
+                }
+                if (end >= 0)
+                { for (int k = i; k <= end; k++) drop[k] = true; }
+                else
+                { // unterminated: only our own lines after it are removed
+                    drop[i] = true;
+                    // With no end marker, only the lines right after the begin whose host names
+                    // are all retired names go, and the first other line stops it, so hand-made
+                    // entries below survive.
+                    for (int k = i + 1; k < lines.Count && OnlyOldNames(lines[k]); k++) drop[k] = true;
+                }
+                // also drop one blank line right before a removed block, if it is a blank line
+                if (i > 0 && lines[i - 1].Trim() == "" && !drop[i - 1]) drop[i - 1] = true;
+            }
+            // Any "# END MXO-REVIVED" line left after the block pass is dropped too, even a stray
+            // one with no matching begin, so an undo never leaves half of a marker behind.
+            for (int i = 0; i < lines.Count; i++) if (lines[i].Trim() == End) drop[i] = true;
+
+            var keep = new List<string>();
+            for (int i = 0; i < lines.Count; i++)
+            {
+                if (drop[i]) { removed++; continue; }
+                keep.Add(lines[i]);
+            }
+            // When every line is dropped the file becomes empty rather than a lone line ending.
+            if (keep.Count == 0) return "";
+            // Lines are joined with the ending the file already used, and a final ending is added
+            // only if the original had one, so untouched lines keep their form.
+            return String.Join(f.Nl, keep) + (f.EndsWithNl ? f.Nl : "");
+        }
+    }
+}
