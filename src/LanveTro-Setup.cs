@@ -3,6 +3,8 @@ using System.Collections.Generic;
 using System.Security.Cryptography;
 using System.IO.Compression;
 using System.IO;
+using System.Net;
+using System.Net.NetworkInformation;
 using System.Linq;
 using System.Reflection;
 using System.Runtime.InteropServices;
@@ -46,6 +48,8 @@ namespace DorveNia
                     "MxO Revived setup", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                 return 1;
             }
+            FileLog.File1 = paths.LogFile;
+            FileLog.File2 = o.TestLog;
             var f = new MainForm(o, paths);
             Application.Run(f);
             return f.ExitCode;
@@ -110,6 +114,7 @@ namespace DorveNia
                     StartMenu = Path.GetFullPath(o.TestStartMenu ?? Path.Combine(o.TestLad, "StartMenu-Programs")),
                     SearchRoots = o.TestRoots.Split(';').Where(s => s.Trim() != "").Select(s => Path.GetFullPath(s.Trim())).ToList()
                 };
+                p.Spots = Common.TestSearchSpots(p.SearchRoots);
                 var paths = new List<string> { p.HostsFile, p.LocalAppData, p.Desktop, p.StartMenu };
                 paths.AddRange(p.SearchRoots);
                 if (o.TestPick != null && o.TestPick != "cancel") paths.Add(Path.GetFullPath(o.TestPick));
@@ -480,6 +485,400 @@ namespace DorveNia
             // Lines are joined with the ending the file already used, and a final ending is added
             // only if the original had one, so untouched lines keep their form.
             return String.Join(f.Nl, keep) + (f.EndsWithNl ? f.Nl : "");
+        }
+    }
+
+    // does the work behind the window: finds and checks game folders, copies one, sets it up
+    // for MxO Revived and puts it all back
+    class Engine
+    {
+        public const string Marker = "mxo-revived.txt";
+        public const string LauncherFolder = "MxO Revived Launcher";
+        public const string LauncherExe = "MxO Revived Launcher.exe";
+        public const string DotnetQuestion = "The MxO Revived launcher needs Microsoft's free .NET 10 Desktop Runtime, which is not on this PC yet.\r\n\r\nOpen Microsoft's download page now?";
+        // how often the search ran, for the idle start-screen test
+        public static int FindCalls, WalkCalls;
+
+        readonly Paths P;
+        public Action<string> Log = delegate (string s) { FileLog.Write(s); };
+        public bool LauncherInstalled;
+
+        public Engine(Paths p) { P = p; }
+
+        public bool LauncherRuntimeMissing
+        {
+            get
+            {
+                string d = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), "dotnet", "shared", "Microsoft.WindowsDesktop.App");
+                try { return !Directory.Exists(d) || Directory.GetDirectories(d, "10.*").Length == 0; }
+                catch { return true; }
+            }
+        }
+
+        static bool IsClient(string d)
+        {
+            return File.Exists(Path.Combine(d, "launcher.exe")) && File.Exists(Path.Combine(d, "client.dll"));
+        }
+        static string Full(string d)
+        {
+            d = Path.GetFullPath(d);
+            // a trailing separator would make the same folder look like two
+            return d.Length > 3 ? d.TrimEnd('\\', '/') : d;
+        }
+        // subfolders that are neither links nor unreadable
+        static List<string> Children(string dir)
+        {
+            var list = new List<string>();
+            try
+            {
+                foreach (string d in Directory.GetDirectories(dir))
+                    try { if ((new DirectoryInfo(d).Attributes & FileAttributes.ReparsePoint) == 0) list.Add(d); } catch { }
+            }
+            catch { }
+            return list;
+        }
+
+        public List<string> FindClients()
+        {
+            FindCalls++;
+            var found = new List<string>();
+            var seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+            Action<string> add = delegate (string d) { d = Full(d); if (IsClient(d) && seen.Add(d)) found.Add(d); };
+            foreach (var s in P.Spots ?? new List<SearchSpot>())
+            {
+                if (!Directory.Exists(s.Dir)) continue;
+                if (s.CheckSelf) add(s.Dir);
+                if (s.ChildOk == null) continue;
+                foreach (string d in Children(s.Dir))
+                    if (s.ChildOk(Path.GetFileName(d))) { add(d); Walk(d, 2, add); }
+            }
+            return found;
+        }
+        static void Walk(string dir, int levels, Action<string> add)
+        {
+            WalkCalls++;
+            foreach (string d in Children(dir))
+            {
+                add(d);
+                if (levels > 1) Walk(d, levels - 1, add);
+            }
+        }
+
+        public string CheckPicked(string folder)
+        {
+            try { string d = Full(folder); return IsClient(d) ? d : null; }
+            catch { return null; }
+        }
+
+        // the other server whose file or folder stands directly in the game folder, or ""
+        static string OtherServer(string f)
+        {
+            try { return Directory.EnumerateFileSystemEntries(f).Any(e => Path.GetFileName(e).IndexOf("rejacked", StringComparison.OrdinalIgnoreCase) >= 0) ? "ReJacked" : ""; }
+            catch { return ""; }
+        }
+        public static string Describe(string f)
+        {
+            return IsOwnRevivedFolder(f, false, false) ? "MxO Revived" : OtherServer(f);
+        }
+        public static bool UsedByOtherServer(string f)
+        {
+            return !IsOwnRevivedFolder(f, false, false) && OtherServer(f) != "";
+        }
+        public static bool IsOwnRevivedFolder(string f, bool copied, bool log)
+        {
+            bool own = copied || File.Exists(Path.Combine(f, Marker));
+            if (log) FileLog.Write("(" + f + (own ? " is" : " is not") + " MxO Revived's own folder" + (copied ? " - a fresh copy" : "") + ")");
+            return own;
+        }
+
+        public void CopyGame(string from, string to, Action<long, long, string> progress)
+        {
+            if (Directory.Exists(to) && Directory.EnumerateFileSystemEntries(to).Any())
+                throw new PlainError("The folder " + to + " is not empty. Choose a new or empty folder for the MxO Revived copy, then click Try again.");
+            Log("Making the separate MxO Revived folder: copying " + from + " to " + to + " ...");
+            try
+            {
+                string[] files = Directory.GetFiles(from, "*", SearchOption.AllDirectories);
+                long total = files.Sum(x => new FileInfo(x).Length), done = 0;
+                var buf = new byte[1 << 20];
+                Directory.CreateDirectory(to);
+                foreach (string d in Directory.GetDirectories(from, "*", SearchOption.AllDirectories))
+                    Directory.CreateDirectory(Path.Combine(to, d.Substring(from.Length).TrimStart('\\', '/')));
+                progress(0, total, "");
+                foreach (string f in files)
+                {
+                    string rel = f.Substring(from.Length).TrimStart('\\', '/');
+                    using (var i = File.OpenRead(f))
+                    using (var o = File.Create(Path.Combine(to, rel)))
+                    {
+                        int n;
+                        while ((n = i.Read(buf, 0, buf.Length)) > 0)
+                        {
+                            o.Write(buf, 0, n);
+                            done += n;
+                            progress(done, total, rel);
+                        }
+                    }
+                }
+                progress(total, total, "");
+                Log("Copied " + files.Length + " files.");
+            }
+            catch (Exception ex)
+            {
+                throw new PlainError("Copying the game to " + to + " failed: " + ex.Message + "\r\nMake sure there is enough free space (about 6 GB), then click Try again.");
+            }
+        }
+
+        // the hosts file is rewritten whole; a protected one (antivirus) becomes a plain message
+        static void WriteHosts(string file, string text, Encoding enc)
+        {
+            try
+            {
+                Directory.CreateDirectory(Path.GetDirectoryName(file));
+                // a byte order mark only where the file had one (Mono's default encoding would add one)
+                byte[] pre = enc.GetPreamble();
+                if (!File.Exists(file) || !File.ReadAllBytes(file).Take(pre.Length).SequenceEqual(pre)) pre = new byte[0];
+                File.WriteAllBytes(file, pre.Concat(enc.GetBytes(text)).ToArray());
+            }
+            catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException || ex is SecurityException)
+            {
+                throw new PlainError("Windows did not let this setup change the hosts file (" + file + "): " + ex.Message + "\r\n" +
+                    "Your antivirus may be protecting it: allow the change (or turn its hosts file protection off for a moment), then click Try again.");
+            }
+        }
+
+        public void Setup(string client, string address, bool hostsOnly, bool copied)
+        {
+            if (address == null) address = ServerAddress.Lookup(P, Log);
+            Log("MxO Revived server address: " + address);
+            if (!File.Exists(P.HostsFile)) WriteHosts(P.HostsFile, "", Encoding.Default);
+            var f = Hosts.Read(P.HostsFile);
+            int removed;
+            var sb = new StringBuilder(Hosts.RemoveBlock(f, out removed));
+            // the block follows one blank line, and an earlier one is gone first, so there is only ever one
+            if (sb.Length > 0 && !sb.ToString().EndsWith("\n")) sb.Append(f.Nl);
+            sb.Append(f.Nl).Append(Hosts.BeginStart).Append(f.Nl);
+            foreach (string n in Hosts.OldNames) sb.Append(address).Append(' ').Append(n).Append(f.Nl);
+            sb.Append(Hosts.End).Append(f.Nl);
+            WriteHosts(P.HostsFile, sb.ToString(), f.Enc);
+            Log("Hosts file: the game's old server names now point to MxO Revived (" + P.HostsFile + ").");
+            var u = UndoInfo.Load(P.StateFile);
+            u.Set("client", client);
+            u.Set("address", address);
+            u.Set("hosts", P.HostsFile);
+            u.Save(P.StateFile);
+            if (!hostsOnly)
+            {
+                if (IsOwnRevivedFolder(client, copied, true))
+                {
+                    File.WriteAllText(Path.Combine(client, Marker), "This folder is set up for MxO Revived (" + Common.WebsiteUrl + ").\r\n");
+                    Log("Marked " + client + " as the MxO Revived folder.");
+                }
+                string target = Path.Combine(client, "launcher.exe");
+                using (var zip = Assembly.GetExecutingAssembly().GetManifestResourceStream("launcher.zip"))
+                {
+                    LauncherInstalled = zip != null;
+                    if (zip != null)
+                    {
+                        string dir = Path.Combine(client, LauncherFolder);
+                        using (var z = new ZipArchive(zip))
+                            foreach (var e in z.Entries)
+                            {
+                                string to = Path.Combine(dir, e.FullName);
+                                Directory.CreateDirectory(Path.GetDirectoryName(to));
+                                if (e.Name == "") continue;
+                                using (var i = e.Open())
+                                using (var o = File.Create(to))
+                                    i.CopyTo(o);
+                            }
+                        target = Path.Combine(dir, LauncherExe);
+                        u.Set("launcher", dir);
+                        Log("Installed the MxO Revived launcher in " + dir + ".");
+                    }
+                }
+                Directory.CreateDirectory(P.Desktop);
+                WriteShortcut(P.ShortcutFile, target, client);
+                u.Set("desktop", P.ShortcutFile);
+                Log("Desktop shortcut: " + P.ShortcutFile);
+                if (P.StartMenuFolder != null)
+                {
+                    Directory.CreateDirectory(P.StartMenuFolder);
+                    WriteShortcut(Path.Combine(P.StartMenuFolder, "MxO Revived.lnk"), target, client);
+                    u.Set("startmenu", P.StartMenuFolder);
+                    Log("Start Menu shortcut: " + P.StartMenuFolder);
+                }
+            }
+            u.Save(P.StateFile);
+            Log("Undo info saved in " + P.StateFile + ".");
+        }
+
+        // a Windows shell link written byte by byte (Shell Link format: header, LinkInfo with the
+        // local path, working directory), since there is no COM under Mono
+        static void WriteShortcut(string lnk, string target, string workDir)
+        {
+            var ms = new MemoryStream();
+            var w = new BinaryWriter(ms);
+            w.Write(0x4C);
+            w.Write(new Guid("00021401-0000-0000-C000-000000000046").ToByteArray());
+            w.Write(0x02 | 0x10 | 0x80); // HasLinkInfo, HasWorkingDir, IsUnicode
+            w.Write(0x20); // archive
+            w.Write(new byte[24]); // no times
+            w.Write(0); // file size
+            w.Write(0); // icon index
+            w.Write(1); // show normal
+            w.Write((short)0);
+            w.Write((short)0);
+            w.Write(0L);
+            byte[] ansi = Encoding.Default.GetBytes(target + "\0"), uni = Encoding.Unicode.GetBytes(target + "\0");
+            // LinkInfo: a header with the Unicode offsets, a fixed-drive VolumeID, the path, an empty suffix
+            int head = 0x24, vol = 0x11, path = head + vol, suffix = path + ansi.Length, uniPath = suffix + 1, uniSuffix = uniPath + uni.Length;
+            w.Write(uniSuffix + 2);
+            w.Write(head);
+            w.Write(1); // VolumeIDAndLocalBasePath
+            w.Write(head);
+            w.Write(path);
+            w.Write(0);
+            w.Write(suffix);
+            w.Write(uniPath);
+            w.Write(uniSuffix);
+            w.Write(vol);
+            w.Write(3); // fixed drive
+            w.Write(0);
+            w.Write(0x10);
+            w.Write((byte)0);
+            w.Write(ansi);
+            w.Write((byte)0);
+            w.Write(uni);
+            w.Write((short)0);
+            w.Write((short)workDir.Length);
+            w.Write(Encoding.Unicode.GetBytes(workDir));
+            w.Write(0); // no extra data
+            File.WriteAllBytes(lnk, ms.ToArray());
+        }
+
+        public void Undo()
+        {
+            var u = UndoInfo.Load(P.StateFile);
+            string hosts = u.Get("hosts") ?? P.HostsFile;
+            var f = File.Exists(hosts) ? Hosts.Read(hosts) : null;
+            bool block = f != null && Hosts.HasBlock(f);
+            if (!File.Exists(P.StateFile) && !block)
+                throw new PlainError("There is nothing to undo: the MxO Revived setup has not changed this PC (or it was already put back).", false);
+            if (block)
+            {
+                int removed;
+                WriteHosts(hosts, Hosts.RemoveBlock(f, out removed), f.Enc);
+                Log("Hosts file: removed the MxO Revived lines (" + hosts + ").");
+            }
+            else Log("Hosts file: no MxO Revived lines in it - nothing to change.");
+            string lnk = u.Get("desktop");
+            if (!String.IsNullOrEmpty(lnk) && File.Exists(lnk)) { File.Delete(lnk); Log("Removed the desktop shortcut " + lnk + "."); }
+            string menu = u.Get("startmenu");
+            if (!String.IsNullOrEmpty(menu) && Directory.Exists(menu))
+            {
+                string m = Path.Combine(menu, "MxO Revived.lnk");
+                if (File.Exists(m)) File.Delete(m);
+                if (!Directory.EnumerateFileSystemEntries(menu).Any()) Directory.Delete(menu);
+                Log("Removed the Start Menu shortcut in " + menu + ".");
+            }
+            string launcher = u.Get("launcher");
+            if (!String.IsNullOrEmpty(launcher) && Directory.Exists(launcher)) { Directory.Delete(launcher, true); Log("Removed the MxO Revived launcher " + launcher + "."); }
+            string client = u.Get("client");
+            if (!String.IsNullOrEmpty(client))
+                Log("Your game folder " + client + " stays as it is (your login key, settings and screenshots are in it).");
+            File.Delete(P.StateFile);
+            Log("Removed the undo info " + P.StateFile + ".");
+        }
+    }
+
+    // the MxO Revived server's address, published as a signed text document (shared/design.md)
+    static class ServerAddress
+    {
+        public static readonly string[] DefaultUrls = { Common.WebsiteUrl + "/server-address.txt" };
+        // used when a test run names no address server (documentation range: the real address is not known here)
+        public const string BuiltIn = "203.0.113.7";
+        // a fresh key's public half; the maker's real key is not to be had here
+        const string PublicKeyXml = "<RSAKeyValue><Modulus>vJyZ32VcTpZqejNtXmn7PzFTKkcyTsnCL3QfrjP9trtnbkqs0g+6ALXDOqi/yvdM5D/8qZWGu2i7c16EgJtHcbBTQsHXC/+ZqqJA5M7BC81xm1Hj6iveejlntAskNOYcsUsCp2uG1yaWU5S9XUHSUFbF4tuDzChsFbdDhvefKR+2og2mYlXv4bzPdC2SA4SP5OXUeMHh9tKNqI81lxSes3t/kXjxnBYh0TCah/uhEqblr0222VMwqH45LKWf2P79LwrCRhoFZDslyS9ygz5Cwnj9wg6q8WVL/WJQQk2MR5hGbxhUl6CdjBe6GamlIq7oBheDPBTO+T85a2ZS5wqiOQ==</Modulus><Exponent>AQAB</Exponent></RSAKeyValue>";
+
+        public static string Lookup(Paths p, Action<string> log)
+        {
+            if (p.ServerUrls == null) return BuiltIn;
+            foreach (string url in p.ServerUrls)
+            {
+                string why;
+                string a = TryUrl(p, url, out why);
+                if (a != null) return a;
+                log("(server address: passed over " + url + " - " + why + ")");
+            }
+            throw new PlainError("This setup could not get the MxO Revived server's address.\r\nCheck that this PC is connected to the internet (open any web page), then click Try again.");
+        }
+
+        static string TryUrl(Paths p, string url, out string why)
+        {
+            string text;
+            try
+            {
+                var req = (HttpWebRequest)WebRequest.Create(url);
+                req.Timeout = req.ReadWriteTimeout = 10000;
+                using (var r = req.GetResponse())
+                using (var s = new StreamReader(r.GetResponseStream(), Encoding.UTF8))
+                    text = s.ReadToEnd();
+            }
+            catch (Exception ex) { why = "no answer: " + ex.Message; return null; }
+            // everything before the sig line is what was signed
+            int at = text.IndexOf("\nsig=", StringComparison.Ordinal);
+            if (at < 0) { why = "no signature"; return null; }
+            string signed = text.Substring(0, at + 1);
+            try
+            {
+                using (var rsa = new RSACryptoServiceProvider())
+                {
+                    rsa.FromXmlString(p.ServerPubKeyXml ?? PublicKeyXml);
+                    if (!rsa.VerifyData(Encoding.UTF8.GetBytes(signed), "SHA256", Convert.FromBase64String(text.Substring(at + 5).Trim())))
+                    { why = "the signature does not match"; return null; }
+                }
+            }
+            catch (Exception ex) { why = "the signature cannot be checked: " + ex.Message; return null; }
+            var v = new Dictionary<string, string>();
+            foreach (string line in signed.Split('\n'))
+            {
+                int i = line.IndexOf('=');
+                if (i > 0) v[line.Substring(0, i).Trim()] = line.Substring(i + 1).Trim();
+            }
+            IPAddress ip, lan;
+            if (!v.ContainsKey("address") || !Ipv4(v["address"], out ip)) { why = "no plain IPv4 address in the answer"; return null; }
+            if (Private(ip) && !p.ServerAllowLan) { why = "private, loopback or link-local address " + ip + " refused"; return null; }
+            why = null;
+            if (v.ContainsKey("lan") && Ipv4(v["lan"], out lan) && OnHomeLan(p, lan)) return lan.ToString();
+            return ip.ToString();
+        }
+
+        static bool Ipv4(string s, out IPAddress ip)
+        {
+            ip = null;
+            return Regex.IsMatch(s, @"^\d{1,3}(\.\d{1,3}){3}$") && IPAddress.TryParse(s, out ip);
+        }
+        static bool Private(IPAddress ip)
+        {
+            byte[] b = ip.GetAddressBytes();
+            return b[0] == 10 || b[0] == 127 || (b[0] == 172 && b[1] >= 16 && b[1] <= 31) || (b[0] == 192 && b[1] == 168) || (b[0] == 169 && b[1] == 254);
+        }
+        // this PC has an IPv4 address in the same /24 as the server's LAN address
+        static bool OnHomeLan(Paths p, IPAddress lan)
+        {
+            if (p.Test) return p.TestHomeLan;
+            byte[] l = lan.GetAddressBytes();
+            try
+            {
+                foreach (var n in NetworkInterface.GetAllNetworkInterfaces())
+                    foreach (var a in n.GetIPProperties().UnicastAddresses)
+                    {
+                        byte[] b = a.Address.GetAddressBytes();
+                        if (b.Length == 4 && b[0] == l[0] && b[1] == l[1] && b[2] == l[2]) return true;
+                    }
+            }
+            catch { }
+            return false;
         }
     }
 }

@@ -20,7 +20,8 @@ namespace DorveNia {
     static class PlanDialog {
         // An empty folder for the copy on the Windows drive, e.g. C:\Games\MxO Revived
         public static string DefaultCopyFolder() {
-            string drive = Path.GetPathRoot(Environment.GetFolderPath(Environment.SpecialFolder.Windows));
+            string windows = Environment.GetFolderPath(Environment.SpecialFolder.Windows);
+            string drive = windows == "" ? "" : Path.GetPathRoot(windows);
             if (string.IsNullOrEmpty(drive)) drive = "C:\\";
             string d = Path.Combine(drive, "Games", "MxO Revived");
             string test = d;
