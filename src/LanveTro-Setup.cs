@@ -254,7 +254,7 @@ namespace DorveNia
             // priority.
             return list.Where(s => seen.Add(s.Dir.TrimEnd('\\') + "|" + s.CheckSelf + "|" + (s.ChildOk != null))).ToList();
         }
-        static List<string> Subfolders(string dir, Func<string, bool> ok)
+        public static List<string> Subfolders(string dir, Func<string, bool> ok)
         {
             var list = new List<string>();
             try
@@ -525,18 +525,6 @@ namespace DorveNia
             // a trailing separator would make the same folder look like two
             return d.Length > 3 ? d.TrimEnd('\\', '/') : d;
         }
-        // subfolders that are neither links nor unreadable
-        static List<string> Children(string dir)
-        {
-            var list = new List<string>();
-            try
-            {
-                foreach (string d in Directory.GetDirectories(dir))
-                    try { if ((new DirectoryInfo(d).Attributes & FileAttributes.ReparsePoint) == 0) list.Add(d); } catch { }
-            }
-            catch { }
-            return list;
-        }
 
         public List<string> FindClients()
         {
@@ -549,15 +537,14 @@ namespace DorveNia
                 if (!Directory.Exists(s.Dir)) continue;
                 if (s.CheckSelf) add(s.Dir);
                 if (s.ChildOk == null) continue;
-                foreach (string d in Children(s.Dir))
-                    if (s.ChildOk(Path.GetFileName(d))) { add(d); Walk(d, 2, add); }
+                foreach (string d in Common.Subfolders(s.Dir, s.ChildOk)) { add(d); Walk(d, 2, add); }
             }
             return found;
         }
         static void Walk(string dir, int levels, Action<string> add)
         {
             WalkCalls++;
-            foreach (string d in Children(dir))
+            foreach (string d in Common.Subfolders(dir, _ => true))
             {
                 add(d);
                 if (levels > 1) Walk(d, levels - 1, add);
