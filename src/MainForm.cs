@@ -206,6 +206,8 @@ namespace DorveNia {
                     File.AppendAllText(O.TestLog, log);
                 } catch {
                 }
+            // Emptied once written, so a later run's save does not append these lines again.
+            all.Clear();
         }
 
         void Snap(string png) {
@@ -247,7 +249,8 @@ namespace DorveNia {
 
         async Task RunSetup(string chosen) {
             Busy(true);
-            // The box is cleared, but the log buffer is not, so the log keeps earlier attempts.
+            // The box is cleared; earlier attempts are already in the log, since SaveLog empties
+            // the buffer.
             box.Clear();
             lastChosen = chosen;
             try {

@@ -136,7 +136,7 @@ namespace DorveNia {
                 };
                 // The pick is clamped into range; an empty list gives -1, and OK then asks for a
                 // choice.
-                list.SelectedIndex = Math.Max(0, Math.Min(pick, found.Count - 1));
+                list.SelectedIndex = Math.Min(Math.Max(0, pick), found.Count - 1);
                 pickDefault();
                 // sync runs after the defaults so that the destination controls match the radio
                 // shown at start.

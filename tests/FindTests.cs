@@ -1,5 +1,7 @@
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Windows.Forms;
 using DorveNia;
 using Xunit;
 
@@ -68,6 +70,15 @@ namespace DorveNia.Tests
             Assert.Null(e.CheckPicked(half));
             Assert.Equal(deep, e.CheckPicked(deep + Path.DirectorySeparatorChar));
             Assert.Equal(new[] { deep }, e.FindClients().ToArray());
+        }
+
+        [Fact]
+        public void ChooserOpensOnAnEmptyListAndCancels()
+        {
+            var t = new Timer { Interval = 300 };
+            t.Tick += delegate { t.Stop(); foreach (Form f in Application.OpenForms.Cast<Form>().ToArray()) f.CancelButton.PerformClick(); };
+            t.Start();
+            Assert.Null(PlanDialog.Ask(null, new Engine(new Sandbox().Paths()), new List<string>(), 0));
         }
     }
 }
