@@ -198,7 +198,7 @@ namespace DorveNia {
             string log = "=== " + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + (O.Undo ? " undo" : " setup") + "\r\n" + all;
             try {
                 Directory.CreateDirectory(P.StateDir);
-                File.AppendAllText(Path.Combine(P.StateDir, "setup-log.txt"), log);
+                File.AppendAllText(P.LogFile, log);
             } catch {
             }
             if (O.TestLog != null)
@@ -387,7 +387,7 @@ namespace DorveNia {
             // The hint is only added if the message does not already mention Try again.
             if (retry && msg.IndexOf("Try again", StringComparison.OrdinalIgnoreCase) < 0)
                 Say("When you have done that, click Try again.");
-            Say("(A log is kept in " + Path.Combine(P.StateDir, "setup-log.txt") + ")");
+            Say("(A log is kept in " + P.LogFile + ")");
             // Errors that cannot be retried turn the button into Close; the rest rerun the same
             // action (setup or undo).
             SetNext(retry ? again : Next.Close, retry ? "Try again" : "Close");
@@ -412,7 +412,7 @@ namespace DorveNia {
                     Say("     It needs Microsoft's free .NET 10 Desktop Runtime: https://dotnet.microsoft.com/download/dotnet/10.0 (until then the icon asks, or plays as before).");
             }
             Say("");
-            Say("Antivirus: " + "If Windows Security, AVG or another antivirus says \"mxorev.exe\" or \"matrix.exe\" is a threat or blocks it: that is the game itself.\r\nIt starts from a temporary copy (Temp\\LanveTro.0\\mxorev.exe in the game folder; older versions: %TEMP%\\MatrixOnline.0\\matrix.exe). Choose Allow / Restore,\r\nor add an exception for the game folder, then start the game again.".Replace("\r\n", " "));
+            Say("Antivirus: " + Common.AntivirusGameNote.Replace("\r\n", " "));
             var pf86 = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86);
             var pf = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles);
             // An empty special-folder path would match every client path, so it is excluded.
