@@ -405,7 +405,7 @@ namespace DorveNia
             // Only a UTF-8 byte order mark switches to UTF-8 with a mark. Any other file is read
             // with the system ANSI code page, and Enc records which one so a rewrite can match it.
             Encoding enc = (b.Length >= 3 && b[0] == 0xEF && b[1] == 0xBB && b[2] == 0xBF)
-                ? (Encoding)new UTF8Encoding(true) : Encoding.Default;
+                ? new UTF8Encoding(true) : Encoding.Default;
             string raw = File.ReadAllText(path, enc);
             var ft = new FileText { Enc = enc, Raw = raw, EndsWithNl = raw.EndsWith("\n") };
             // CRLF wins if it appears anywhere, a file with only LF keeps LF, and a file with no
