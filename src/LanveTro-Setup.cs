@@ -48,8 +48,8 @@ namespace DorveNia
                     "MxO Revived setup", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                 return 1;
             }
-            FileLog.File1 = paths.LogFile;
-            FileLog.File2 = o.TestLog;
+            FileLog.LogFile = paths.LogFile;
+            FileLog.TestLog = o.TestLog;
             var f = new MainForm(o, paths);
             Application.Run(f);
             return f.ExitCode;
@@ -317,15 +317,15 @@ namespace DorveNia
     static class FileLog
     {
         static readonly object L = new object();
-        public static string File1 = null;
-        public static string File2 = null;
+        public static string LogFile = null;
+        public static string TestLog = null;
         public static void Write(string line)
         {
             // Each line is built before the lock is taken, and both logs get the same text.
             string text = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + "  " + line + "\r\n";
             lock (L)
             {
-                foreach (var f in new[] { File1, File2 })
+                foreach (var f in new[] { LogFile, TestLog })
                 {
                     if (f == null) continue;
                     // A log that can't be written is skipped without error, so logging never stops
