@@ -71,7 +71,7 @@ namespace DorveNia
                     case "--undo": case "-undo": o.Undo = true; break;
                     case "--auto": o.Auto = true; break;
                     case "--test-hosts": o.TestHosts = next(); break;
-                    case "--test-localappdata": o.TestLad = next(); break;
+                    case "--test-localappdata": o.TestLocalAppData = next(); break;
                     case "--test-desktop": o.TestDesktop = next(); break;
                     case "--test-startmenu": o.TestStartMenu = next(); break;
                     case "--test-roots": o.TestRoots = next(); break;
@@ -103,15 +103,15 @@ namespace DorveNia
             {
                 // All four are required together because a partly faked set would mix sandbox
                 // paths with real ones.
-                if (o.TestHosts == null || o.TestLad == null || o.TestDesktop == null || o.TestRoots == null)
+                if (o.TestHosts == null || o.TestLocalAppData == null || o.TestDesktop == null || o.TestRoots == null)
                     throw new ArgumentException("Test mode needs all of --test-hosts, --test-localappdata, --test-desktop and --test-roots.");
                 var p = new Paths
                 {
                     Test = true,
                     HostsFile = Path.GetFullPath(o.TestHosts),
-                    LocalAppData = Path.GetFullPath(o.TestLad),
+                    LocalAppData = Path.GetFullPath(o.TestLocalAppData),
                     Desktop = Path.GetFullPath(o.TestDesktop),
-                    StartMenu = Path.GetFullPath(o.TestStartMenu ?? Path.Combine(o.TestLad, "StartMenu-Programs")),
+                    StartMenu = Path.GetFullPath(o.TestStartMenu ?? Path.Combine(o.TestLocalAppData, "StartMenu-Programs")),
                     SearchRoots = o.TestRoots.Split(';').Where(s => s.Trim() != "").Select(s => Path.GetFullPath(s.Trim())).ToList()
                 };
                 p.Spots = Common.TestSearchSpots(p.SearchRoots);
@@ -127,7 +127,7 @@ namespace DorveNia
                 p.TestHomeLan = o.TestHomeLan == "yes";
                 return p;
             }
-            var r = new Paths { HostsFile = Common.RealHosts, LocalAppData = Common.RealLad, Desktop = Common.RealDesktop, StartMenu = Common.RealStartMenu, Spots = Common.RealSearchSpots() };
+            var r = new Paths { HostsFile = Common.RealHosts, LocalAppData = Common.RealLocalAppData, Desktop = Common.RealDesktop, StartMenu = Common.RealStartMenu, Spots = Common.RealSearchSpots() };
             Common.ServerOptions(r, null, false, null);
             return r;
         }
@@ -152,7 +152,7 @@ namespace DorveNia
         static extern int SHGetKnownFolderPath([MarshalAs(UnmanagedType.LPStruct)] Guid rfid, uint flags, IntPtr token, out IntPtr path);
 
         public static string RealHosts { get { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.System), @"drivers\etc\hosts"); } }
-        public static string RealLad { get { return Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData); } }
+        public static string RealLocalAppData { get { return Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData); } }
         public static string RealDesktop { get { return Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory); } }
         public static string RealStartMenu { get { return Environment.GetFolderPath(Environment.SpecialFolder.Programs); } }
 
@@ -171,9 +171,9 @@ namespace DorveNia
             // directory, the Start Menu and the game's data and state folders are refused for
             // anything under them.
             if (Under(x, Environment.GetFolderPath(Environment.SpecialFolder.Windows))
-                || Same(x, RealHosts) || Same(x, RealLad)
-                || Under(x, Path.Combine(RealLad, "The Matrix Online"))
-                || Under(x, Path.Combine(RealLad, "MxO Revived Setup"))
+                || Same(x, RealHosts) || Same(x, RealLocalAppData)
+                || Under(x, Path.Combine(RealLocalAppData, "The Matrix Online"))
+                || Under(x, Path.Combine(RealLocalAppData, "MxO Revived Setup"))
                 || Same(x, RealDesktop) || Under(x, RealStartMenu)
                 || Under(x, Environment.GetFolderPath(Environment.SpecialFolder.CommonPrograms))
                 || Same(x, Environment.GetFolderPath(Environment.SpecialFolder.CommonDesktopDirectory))

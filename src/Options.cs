@@ -7,7 +7,7 @@ namespace DorveNia {
         /// Each Test* path, when set, replaces a real system location, so tests never touch the
         /// real ones.
         /// </summary>
-        public string TestHosts, TestLad, TestDesktop, TestStartMenu, TestRoots;
+        public string TestHosts, TestLocalAppData, TestDesktop, TestStartMenu, TestRoots;
         public string TestPick, TestLog, TestSnap;
         public string TestServerUrl, TestServerPubKey, TestHomeLan;
         public bool TestServerAllowLan;
@@ -25,7 +25,7 @@ namespace DorveNia {
         /// TestPick, TestLog and the other answer or output options do not count here.
         /// </summary>
         public bool AnyTest {
-            get { return TestHosts != null || TestLad != null || TestDesktop != null || TestRoots != null || TestStartMenu != null
+            get { return TestHosts != null || TestLocalAppData != null || TestDesktop != null || TestRoots != null || TestStartMenu != null
                     || TestServerUrl != null || TestServerPubKey != null || TestServerAllowLan; }
         }
     }
