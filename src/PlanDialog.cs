@@ -117,18 +117,18 @@ namespace DorveNia {
                 Plan result = null;
                 ok.Click += delegate {
                     if (list.SelectedIndex < 0) { MessageBox.Show(f, "Choose a game folder first.", "MxO Revived setup"); return; }
-                    string hasGame = found[list.SelectedIndex];
+                    string folder = found[list.SelectedIndex];
                     if (copy.Checked) {
                         string d = (dest.Text ?? "").Trim();
                         // Only a rooted, non-blank path is accepted; the folder itself is not
                         // checked here.
                         if (d == "" || !Path.IsPathRooted(d)) { MessageBox.Show(f, "Type or choose a full folder path for the copy, e.g. C:\\Games\\MxO Revived.", "MxO Revived setup"); return; }
-                        result = new Plan { Folder = hasGame, CopyTo = d };
+                        result = new Plan { Folder = folder, CopyTo = d };
                     } else {
                         // Checked again on OK, so in-place update only ever applies to MxO
                         // Revived's own folder, whatever the radio state.
-                        if (!Engine.IsOwnRevivedFolder(hasGame, false, false)) { MessageBox.Show(f, hasGame + " is not a separate MxO Revived folder" + (tags[hasGame] != "" ? " (" + tags[hasGame] + ")" : "") + ".\r\n\r\nMxO Revived gets its own folder, so it never interferes with ReJacked or other servers. Choose \"Make the separate MxO Revived folder\".", "MxO Revived setup", MessageBoxButtons.OK, MessageBoxIcon.Information); return; }
-                        result = new Plan { Folder = hasGame };
+                        if (!Engine.IsOwnRevivedFolder(folder, false, false)) { MessageBox.Show(f, folder + " is not a separate MxO Revived folder" + (tags[folder] != "" ? " (" + tags[folder] + ")" : "") + ".\r\n\r\nMxO Revived gets its own folder, so it never interferes with ReJacked or other servers. Choose \"Make the separate MxO Revived folder\".", "MxO Revived setup", MessageBoxButtons.OK, MessageBoxIcon.Information); return; }
+                        result = new Plan { Folder = folder };
                     }
                     // Setting DialogResult closes the modal form. Returning without setting it
                     // keeps the dialog open after a warning.
