@@ -9,14 +9,14 @@ namespace DorveNia.Tests
     // fake folders for one test, and the real program run on them with --auto
     class Sandbox
     {
-        public readonly string Root, Drive, Hosts, Lad, Desktop, Log;
+        public readonly string Root, Drive, Hosts, LocalAppData, Desktop, Log;
 
         public Sandbox()
         {
             Root = Path.Combine(Path.GetTempPath(), "lanvetro-" + Guid.NewGuid().ToString("N"));
             Drive = Path.Combine(Root, "drive");
             Hosts = Path.Combine(Root, "etc", "hosts");
-            Lad = Path.Combine(Root, "lad");
+            LocalAppData = Path.Combine(Root, "lad");
             Desktop = Path.Combine(Root, "desktop");
             Log = Path.Combine(Root, "log.txt");
             Directory.CreateDirectory(Drive);
@@ -35,7 +35,7 @@ namespace DorveNia.Tests
         public int Run(params string[] extra)
         {
             var args = new StringBuilder("\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "LanveTro-Setup.exe") + "\" --auto");
-            foreach (string a in new[] { "--test-hosts", Hosts, "--test-localappdata", Lad, "--test-desktop", Desktop, "--test-roots", Drive, "--test-log", Log })
+            foreach (string a in new[] { "--test-hosts", Hosts, "--test-localappdata", LocalAppData, "--test-desktop", Desktop, "--test-roots", Drive, "--test-log", Log })
                 args.Append(" \"").Append(a).Append('"');
             foreach (string a in extra) args.Append(" \"").Append(a).Append('"');
             var p = Process.Start(new ProcessStartInfo("mono", args.ToString()) { UseShellExecute = false });
@@ -47,7 +47,7 @@ namespace DorveNia.Tests
 
         public Paths Paths()
         {
-            return new Paths { Test = true, HostsFile = Hosts, LocalAppData = Lad, Desktop = Desktop, StartMenu = Path.Combine(Lad, "StartMenu-Programs"), Spots = Common.TestSearchSpots(new[] { Drive }) };
+            return new Paths { Test = true, HostsFile = Hosts, LocalAppData = LocalAppData, Desktop = Desktop, StartMenu = Path.Combine(LocalAppData, "StartMenu-Programs"), Spots = Common.TestSearchSpots(new[] { Drive }) };
         }
 
         // the local path in a shell link's LinkInfo
